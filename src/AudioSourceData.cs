@@ -1,0 +1,29 @@
+using UnityEngine;
+
+namespace garsaRio
+{
+    /// <summary>
+    /// Replacement state of one AudioSource, held in Plugin.audioSourceData.
+    /// </summary>
+    public class AudioSourceData
+    {
+        /// <summary>
+        /// The clip the game last asked for through the clip setter.
+        /// </summary>
+        public AudioClip OriginalClip { get; set; }
+
+        /// <summary>
+        /// The replacement while one is active; equal to OriginalClip otherwise.
+        /// </summary>
+        public AudioClip RealClip { get; set; }
+
+        public bool ReplacementAttempted { get; set; }
+
+        public float? CustomPitch { get; set; }
+
+        public static AudioSourceData GetOrCreateData(AudioSource audioSource)
+        {
+            return Plugin.audioSourceData.GetOrCreateValue(audioSource);
+        }
+    }
+}
