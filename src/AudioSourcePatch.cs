@@ -54,14 +54,11 @@ namespace garsaRio
 
         }      
         /// <summary>
-        /// One prefix covers all four play entry points, so a clip is swapped the same way however
-        /// the game starts playback.
+        /// One prefix serves all four play entry points (the other three hand on to it), so a clip
+        /// is swapped the same way however the game starts playback.
         /// </summary>
         [HarmonyPrefix]
         [HarmonyPatch("Play", new Type[] { })]
-        [HarmonyPatch("Play", new Type[] { typeof(ulong) })]
-        [HarmonyPatch("PlayDelayed", new Type[] { typeof(float) })]
-        [HarmonyPatch("PlayScheduled", new Type[] { typeof(double) })]
         static bool PlayPrefix(AudioSource __instance)
         
         {
@@ -133,9 +130,11 @@ namespace garsaRio
                     {
                         // The volume write is done under bypass so it lands on the native
                         // property. The mute in SpawnAdditionalAudioSource is undone later by
-                        // AdditionalAudioBehaviour, but nothing shown here restores this volume.
+                        // AdditionalAudioBehaviour, and this volume is given back by
+                        // ReplacementDistanceBehaviour when the extra clip ends.
                         using (new SpoofBypassContext())
                         {
+                            __instance.gameObject.AddComponent<ReplacementDistanceBehaviour>().Init(__instance, __instance.maxDistance, __instance.volume, replacementClip.length + 0.5f);
                             __instance.volume = 0;
                         }
                     }
@@ -292,15 +291,56 @@ namespace garsaRio
             return true;
         }
 
+        // Each patch method gets one target, so every other play entry point has its own prefix
+        // and postfix, handing on to the shared ones.
+        [HarmonyPrefix]
+        [HarmonyPatch("Play", new Type[] { typeof(ulong) })]
+        static bool PlayDelaySamplesPrefix(AudioSource __instance)
+        {
+            return PlayPrefix(__instance);
+        }
+
+        [HarmonyPrefix]
+        [HarmonyPatch("PlayDelayed", new Type[] { typeof(float) })]
+        static bool PlayDelayedPrefix(AudioSource __instance)
+        {
+            return PlayPrefix(__instance);
+        }
+
+        [HarmonyPrefix]
+        [HarmonyPatch("PlayScheduled", new Type[] { typeof(double) })]
+        static bool PlayScheduledPrefix(AudioSource __instance)
+        {
+            return PlayPrefix(__instance);
+        }
+
+        [HarmonyPostfix]
+        [HarmonyPatch("Play", new Type[] { typeof(ulong) })]
+        static void PlayDelaySamplesPostfix(AudioSource __instance)
+        {
+            PlayPostfix(__instance);
+        }
+
+        [HarmonyPostfix]
+        [HarmonyPatch("PlayDelayed", new Type[] { typeof(float) })]
+        static void PlayDelayedPostfix(AudioSource __instance)
+        {
+            PlayPostfix(__instance);
+        }
+
+        [HarmonyPostfix]
+        [HarmonyPatch("PlayScheduled", new Type[] { typeof(double) })]
+        static void PlayScheduledPostfix(AudioSource __instance)
+        {
+            PlayPostfix(__instance);
+        }
+
         /// <summary>
         /// This postfix is for diagnostics only. It logs the clip that is really loaded once native
         /// Play has run.
         /// </summary>
         [HarmonyPostfix]
         [HarmonyPatch("Play", new Type[] { })]
-        [HarmonyPatch("Play", new Type[] { typeof(ulong) })]
-        [HarmonyPatch("PlayDelayed", new Type[] { typeof(float) })]
-        [HarmonyPatch("PlayScheduled", new Type[] { typeof(double) })]
         static void PlayPostfix(AudioSource __instance)
         {
             try
