@@ -144,6 +144,7 @@ namespace garsaRio
             Logger = base.Logger;
 
             ConfigSound = Config.Bind("General", "EnableSound", true, "Enable or disable sound effects in the plugin.");
+            ConfigEnableTextureReplacement = Config.Bind("General", "EnableTextureReplacement", true, "Enable or disable texture replacement in the plugin.");
             ConfigEnableLoadingUIRevUp = Config.Bind("Sound Replacements", "LoadingTruck", true, "Enable replacement for 'loading ui rev up'");
             ConfigEnableSmeshariki = Config.Bind("Sound Replacements", "Smeshariki", true, "Enable replacement for 'smeshariki'");
             ConfigEnableTrapMusicboxMusic = Config.Bind("Sound Replacements", "TrapMusicboxMusic", true, "Enable replacement for 'trap musicbox music'");
@@ -168,6 +169,7 @@ namespace garsaRio
             }
 
             LoadAllAudioClips();
+            gameObject.AddComponent<TextureReplacer>();
             // optional debug dump
             if (DebugAudio != null && DebugAudio.Value)
             {
@@ -239,7 +241,7 @@ namespace garsaRio
             foreach (var assetName in assetBundle.GetAllAssetNames())
             {
                 // Only these three extensions are treated as audio; any other asset in the bundle
-                // is ignored here.
+                // is tried as a texture.
                 if (assetName.EndsWith(".mp3") || assetName.EndsWith(".wav") || assetName.EndsWith(".ogg"))
                 {
                     var clip = assetBundle.LoadAsset<AudioClip>(assetName);
@@ -255,6 +257,16 @@ namespace garsaRio
                     else
                     {
                         Logger.LogWarning($"Failed to load audio clip: {assetName}");
+                    }
+                }
+                else
+                {
+                    var texture = assetBundle.LoadAsset<Texture2D>(assetName);
+                    if (texture != null)
+                    {
+                        string textureName = texture.name.ToLowerInvariant();
+                        textureCache[textureName] = texture;
+                        TextureReplacer.textureNamesToReplace.Add(textureName);
                     }
                 }
             }
@@ -316,7 +328,6 @@ namespace garsaRio
 
         public static Texture2D GetReplacedTexture(string textureName)
         {
-            // ConfigEnableTextureReplacement is never bound in Awake.
             if (!ConfigEnableTextureReplacement.Value)
             {
                 return null;

@@ -19,7 +19,7 @@ namespace garsaRio
         /// Keys are compared against lower-cased texture names, so entries must be lower case to
         /// match.
         /// </summary>
-        private static readonly HashSet<string> textureNamesToReplace = new HashSet<string>();
+        internal static readonly HashSet<string> textureNamesToReplace = new HashSet<string>();
         /// <summary>
         /// Static and keyed by material instance ID, so the record is shared by all TextureReplacer
         /// instances.
