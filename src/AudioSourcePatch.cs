@@ -220,11 +220,10 @@ namespace garsaRio
                                 }
                                 catch { }
 
-                                string preOrigName = data.OriginalClip?.name ?? "<null>";
-                                // This compares names, not references, so a replacement that
-                                // shares the original's name would also trigger the Stop/Play
-                                // path.
-                                if (preInstClipName == preOrigName)
+                                // The loaded clip is the original, or an earlier replacement
+                                // left from the last play cycle, unless it is this one. This
+                                // compares names, not references.
+                                if (preInstClipName != replacementClip.name)
                                 {
                                     try
                                     {

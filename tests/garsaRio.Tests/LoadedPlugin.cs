@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using Xunit;
@@ -39,6 +41,12 @@ namespace garsaRio.Tests
             action();
             return output.ToString();
         }
+
+        /// <summary>
+        /// The clips heard, in order, from the [Audio] lines.
+        /// </summary>
+        public static string[] Played(string heard) =>
+            Regex.Matches(heard, @"\[Audio\] .* plays (?:one shot )?'([^']*)'").Select(m => m.Groups[1].Value).ToArray();
 
         /// <summary>
         /// A game source on its own object that holds a clip of that name.

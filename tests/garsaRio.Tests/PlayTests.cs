@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityEngine.Audio;
 using Xunit;
 
 namespace garsaRio.Tests
@@ -20,6 +21,44 @@ namespace garsaRio.Tests
                 var source = LoadedPlugin.Source("headman chase begin");
                 Assert.Contains("plays 'smesharikibegin'", LoadedPlugin.Heard(() => play(source)));
             }
+        }
+
+        [Fact]
+        public void SwapLeavesTheGameItsClipAndKeepsTheRulesPitch()
+        {
+            var source = LoadedPlugin.Source("enemy hidden man player pickup");
+            var gameClip = source.clip;
+            source.pitch = 1.4f;
+
+            Assert.Contains("plays 'dejavu' volume=1 pitch=1 ", LoadedPlugin.Heard(source.Play));
+            Assert.Same(gameClip, source.clip);
+            source.pitch = 2f;
+            Assert.Equal(1f, source.pitch);
+        }
+
+        [Fact]
+        public void OneSwapAPlayCycleAndStopEndsIt()
+        {
+            Plugin.playbackCounters.TryRemove("headman chase loop", out _);
+            var source = LoadedPlugin.Source("headman chase loop");
+
+            Assert.Equal("smesharikiloop01", LoadedPlugin.Played(LoadedPlugin.Heard(source.Play))[0]);
+            Assert.Equal("smesharikiloop01", LoadedPlugin.Played(LoadedPlugin.Heard(source.Play))[0]);
+            source.Stop();
+            Assert.Equal("smesharikiloop02", LoadedPlugin.Played(LoadedPlugin.Heard(source.Play))[0]);
+        }
+
+        [Fact]
+        public void AdditionalRuleWithAGroupTheSceneLacksPlaysWithTheOriginalsGroupAndLeavesItHeard()
+        {
+            var source = LoadedPlugin.Source("enemy ceiling eye staring start");
+            source.outputAudioMixerGroup = new AudioMixerGroup { name = "Music", audioMixer = new AudioMixer() };
+            source.maxDistance = 200f;
+
+            string heard = LoadedPlugin.Heard(source.Play);
+            Assert.Contains("Mixer group 'Sound Effects' not found", heard);
+            Assert.Contains("AdditionalAudio_tvoya_popochka_vozbuzdaet plays 'tvoya_popochka_vozbuzdaet' volume=0.4 pitch=1 mute=False at (0, 0, 0) maxDistance=2 mixer=Music", heard);
+            Assert.Contains("plays 'enemy ceiling eye staring start' volume=1 pitch=1 mute=False", heard);
         }
 
         [Fact]
