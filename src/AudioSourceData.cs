@@ -13,7 +13,7 @@ namespace garsaRio
         public AudioClip OriginalClip { get; set; }
 
         /// <summary>
-        /// The replacement while one is active; equal to OriginalClip otherwise.
+        /// The replacement that the play prefix chose; Stop sets it back to OriginalClip.
         /// </summary>
         public AudioClip RealClip { get; set; }
 
