@@ -18,7 +18,7 @@ namespace garsaRio.Tests
             Plugin.ConfigSound.Value = false;
             try
             {
-                Assert.Equal("headman chase begin", LoadedPlugin.Played(Heard("headman chase begin"))[0]);
+                Assert.Equal("headman chase begin", LoadedPlugin.FirstPlayed("headman chase begin"));
             }
             finally
             {
@@ -28,13 +28,13 @@ namespace garsaRio.Tests
             Plugin.ConfigEnableCrazyFrog.Value = false;
             try
             {
-                Assert.Equal("enemy tumbler hurt01", LoadedPlugin.Played(Heard("enemy tumbler hurt01"))[0]);
+                Assert.Equal("enemy tumbler hurt01", LoadedPlugin.FirstPlayed("enemy tumbler hurt01"));
             }
             finally
             {
                 Plugin.ConfigEnableCrazyFrog.Value = true;
             }
-            Assert.Equal("bing", LoadedPlugin.Played(Heard("enemy tumbler hurt01"))[0]);
+            Assert.Equal("bing", LoadedPlugin.FirstPlayed("enemy tumbler hurt01"));
         }
 
         [Fact]
@@ -43,13 +43,13 @@ namespace garsaRio.Tests
             Plugin.HunterShotType.Value = "kraber";
             try
             {
-                Assert.Equal("kraber shot", LoadedPlugin.Played(Heard("enemy hunter shoot"))[0]);
+                Assert.Equal("kraber shot", LoadedPlugin.FirstPlayed("enemy hunter shoot"));
             }
             finally
             {
                 Plugin.HunterShotType.Value = "standard";
             }
-            Assert.Equal("enemy hunter shoot", LoadedPlugin.Played(Heard("enemy hunter shoot"))[0]);
+            Assert.Equal("enemy hunter shoot", LoadedPlugin.FirstPlayed("enemy hunter shoot"));
         }
 
         [Fact]

@@ -49,6 +49,11 @@ namespace garsaRio.Tests
             Regex.Matches(heard, @"\[Audio\] .* plays (?:one shot )?'([^']*)'").Select(m => m.Groups[1].Value).ToArray();
 
         /// <summary>
+        /// The first clip heard when a new game source plays a clip of that name.
+        /// </summary>
+        public static string FirstPlayed(string clipName) => Played(Heard(Source(clipName).Play))[0];
+
+        /// <summary>
         /// A game source on its own object that holds a clip of that name.
         /// </summary>
         public static AudioSource Source(string clipName)

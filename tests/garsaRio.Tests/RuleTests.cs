@@ -11,8 +11,6 @@ namespace garsaRio.Tests
         {
         }
 
-        private static string FirstPlayed(string clipName) => LoadedPlugin.Played(LoadedPlugin.Heard(LoadedPlugin.Source(clipName).Play))[0];
-
         [Fact]
         public void OneShotPlaysTheReplacementAtTheCallersScale()
         {
@@ -49,10 +47,10 @@ namespace garsaRio.Tests
 
             Assert.Equal(
                 new[] { "9mm", "autist", "daleko", "daymne", "podomnoy", "sinyak", "vodila", "yapotyanu", "zerkalo", "9mm" },
-                Enumerable.Range(0, 10).Select(_ => FirstPlayed("trap musicbox music")));
+                Enumerable.Range(0, 10).Select(_ => LoadedPlugin.FirstPlayed("trap musicbox music")));
             Assert.Equal(
                 new[] { "herecomes", "platina01", "abba", "platina02", "gimmetheloot", "instasamka", "herecomes" },
-                Enumerable.Range(0, 7).Select(_ => FirstPlayed("extraction point surplus spawn")));
+                Enumerable.Range(0, 7).Select(_ => LoadedPlugin.FirstPlayed("extraction point surplus spawn")));
         }
 
         [Fact]
@@ -62,9 +60,9 @@ namespace garsaRio.Tests
             try
             {
                 spinny.GetAndSyncRandomRotationRPC(60f);
-                Assert.Equal("jackpot", FirstPlayed("enemy spinny music"));
+                Assert.Equal("jackpot", LoadedPlugin.FirstPlayed("enemy spinny music"));
                 spinny.GetAndSyncRandomRotationRPC(100f);
-                Assert.Equal("esli_hochesh", FirstPlayed("enemy spinny music"));
+                Assert.Equal("esli_hochesh", LoadedPlugin.FirstPlayed("enemy spinny music"));
             }
             finally
             {
