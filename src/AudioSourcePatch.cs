@@ -124,6 +124,9 @@ namespace garsaRio
                     // maxDistance.
                     float maxDistanceMultiplier = additionalType?.MaxDistanceMultiplier ?? 1f;
 
+                    // A replay while an earlier extra still holds this source at volume 0 takes
+                    // the game's volume back first, so the new extra and restore copy that.
+                    foreach (var pending in __instance.gameObject.GetComponents<ReplacementDistanceBehaviour>()) pending.GiveBackNow(__instance);
                     SpawnAdditionalAudioSource(__instance, replacementClip, replacementType, replacementType.ShouldMuteOriginal, replacementType.Is2D, mixerGroupName, replacementVolume, maxDistanceMultiplier);
                     // If the original should be muted when an additional plays, handle it
                     if (replacementType.ShouldMuteOriginal)
@@ -398,6 +401,10 @@ namespace garsaRio
             // Setting RealClip back to OriginalClip turns clip-getter spoofing on again for this
             // source.
             try { data.RealClip = data.OriginalClip; } catch { }
+            // The source gets the game's clip back too, so a play after Stop that no rule swaps is
+            // heard as the game's clip and not as the last replacement.
+            if (data.OriginalClip != null)
+                using (new SpoofBypassContext()) { try { __instance.clip = data.OriginalClip; } catch { } }
 
             return true;
         }
@@ -995,6 +1002,14 @@ namespace garsaRio
                 this.originalMaxDistance = originalMaxDistance;
                 this.originalVolume = originalVolume;
                 StartCoroutine(CleanupCoroutine(lifespan));
+            }
+
+            // Gives this source its volume back before the delay is over and ends the wait.
+            public void GiveBackNow(AudioSource source)
+            {
+                if (source != original) return;
+                using (new SpoofBypassContext()) { try { original.volume = originalVolume; } catch { } }
+                Destroy(this);
             }
 
             private System.Collections.IEnumerator CleanupCoroutine(float delay)

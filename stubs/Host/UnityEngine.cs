@@ -72,6 +72,8 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
+
         internal override void OnDestroyed()
         {
             foreach (var component in components.ToArray()) Destroy(component);

@@ -49,6 +49,17 @@ namespace garsaRio.Tests
         }
 
         [Fact]
+        public void APlayNoRuleSwapsAfterStopIsHeardAsTheGamesClip()
+        {
+            Plugin.playbackCounters.TryRemove("loading ui rev up", out _);
+            var source = LoadedPlugin.Source("loading ui rev up");
+
+            source.Play();
+            source.Stop();
+            Assert.Equal(new[] { "loading ui rev up" }, LoadedPlugin.Played(LoadedPlugin.Heard(source.Play)));
+        }
+
+        [Fact]
         public void AdditionalRuleWithAGroupTheSceneLacksPlaysWithTheOriginalsGroupAndLeavesItHeard()
         {
             var source = LoadedPlugin.Source("enemy ceiling eye staring start");
@@ -75,6 +86,18 @@ namespace garsaRio.Tests
             Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<GameObject>(), o => o.name == "AdditionalAudio_timenyaposlal");
             Assert.False(source.mute);
             Assert.Equal(0.7f, source.volume);
+        }
+
+        [Fact]
+        public void AReplayDuringTheMuteLeavesNeitherASilentExtraNorASilentSource()
+        {
+            var source = LoadedPlugin.Source("enemy slow walker death");
+            source.Play();
+            source.Stop();
+
+            Assert.Contains("AdditionalAudio_timenyaposlal plays 'timenyaposlal' volume=1 ", LoadedPlugin.Heard(source.Play));
+            Time.Pass(1.6f);
+            Assert.Equal(1f, source.volume);
         }
     }
 }
