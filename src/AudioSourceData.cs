@@ -13,7 +13,8 @@ namespace garsaRio
         public AudioClip OriginalClip { get; set; }
 
         /// <summary>
-        /// The replacement that the play prefix chose; Stop sets it back to OriginalClip.
+        /// The replacement that the play prefix chose; Stop sets it back to OriginalClip, and a new
+        /// clip from the game sets both.
         /// </summary>
         public AudioClip RealClip { get; set; }
 

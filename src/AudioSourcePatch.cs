@@ -21,6 +21,8 @@ namespace garsaRio
 
         // Cache for AudioMixerGroup search results to avoid repeated expensive lookups
         private static AudioMixerGroup[] cachedAudioMixerGroups = null;
+        // The mixer argument that cachedAudioMixerGroups was found for.
+        private static AudioMixer cachedAudioMixer = null;
 
         // Cached reflection field info to avoid repeated lookups
         private static FieldInfo m_GroupsField = null;
@@ -74,7 +76,10 @@ namespace garsaRio
             var data = AudioSourceData.GetOrCreateData(__instance);
             // This allows one replacement per play cycle. Stop() and the clip setter are the paths
             // that clear or work with this flag, and a repeat Play while it is set falls through
-            // to native playback.
+            // to native playback. A source whose last play has ended on its own is reset as Stop
+            // resets it, so this play starts a new cycle.
+            if (data.ReplacementAttempted && !__instance.isPlaying)
+                Stop(__instance);
             if (data.ReplacementAttempted)
                 return true;
 
@@ -369,6 +374,10 @@ namespace garsaRio
         [HarmonyPatch("Stop", new Type[] { })]
         static bool Stop(AudioSource __instance)
         {
+            // The patches' own Stop, as in the Stop/Play fallback, reaches the native Stop and
+            // leaves the replacement just recorded in place.
+            if (bypassSpoofing)
+                return true;
             // If sound patches disabled via config, don't touch AudioSources
             if (!Plugin.ConfigSound.Value)
                 return true;
@@ -398,8 +407,8 @@ namespace garsaRio
 
             // Otherwise restore original and allow Stop
             data.ReplacementAttempted = false;
-            // Setting RealClip back to OriginalClip turns clip-getter spoofing on again for this
-            // source.
+            // Setting RealClip back to OriginalClip marks the source as holding no replacement,
+            // so the clip getter has nothing to spoof.
             try { data.RealClip = data.OriginalClip; } catch { }
             // The source gets the game's clip back too, so a play after Stop that no rule swaps is
             // heard as the game's clip and not as the last replacement.
@@ -592,9 +601,9 @@ namespace garsaRio
             {
                 newSource.time = 0f;
             }
-            // The new source's Play goes through PlayPrefix too. Its clip setter had no
-            // replacement active, so the new clip can itself be matched by a rule.
-            newSource.Play();
+            // The new source plays under bypass, so its clip is not matched by a rule again; an
+            // extra clip that its own rule names would otherwise spawn extras without end.
+            using (new SpoofBypassContext()) { newSource.Play(); }
             if (muteOriginal)
             {
                 try
@@ -604,10 +613,9 @@ namespace garsaRio
                 catch { }
             }
             var behaviour = obj.AddComponent<AdditionalAudioBehaviour>();
-            // The extra 0.5 s is slack beyond the clip length before cleanup. For example, a 2.0 s
-            // clip is destroyed and unmuted after 2.5 s. Pitch is not taken into account, so a
-            // slowed clip can be cut off.
-            behaviour.Init(original, newSource, muteOriginal, clip.length + 0.5f);
+            // The extra 0.5 s is slack beyond the clip's playing time before cleanup. For example,
+            // a 2.0 s clip is destroyed and unmuted after 2.5 s, or after 4.5 s at pitch 0.5.
+            behaviour.Init(original, newSource, muteOriginal, clip.length / Math.Abs(newSource.pitch) + 0.5f);
         }
 
         public static AudioMixerGroup[] FindAudioMixerGroupsPublic(AudioMixer mixer = null)
@@ -616,16 +624,18 @@ namespace garsaRio
         }
 
         /// <summary>
-        /// The first non-empty result is cached for the whole process, from whichever mixer is seen
-        /// first. Later calls return that cached array even for a different mixer argument.
+        /// The last non-empty result is cached with its mixer argument, and a call for another
+        /// mixer looks again.
         /// </summary>
         private static AudioMixerGroup[] FindAudioMixerGroups(AudioMixer mixer = null)
         {
             try
             {
                 // Return cached result if available
-                if (cachedAudioMixerGroups != null && cachedAudioMixerGroups.Length > 0)
+                if (cachedAudioMixerGroups != null && cachedAudioMixerGroups.Length > 0 && cachedAudioMixer == mixer)
                     return cachedAudioMixerGroups;
+                cachedAudioMixer = mixer;
+                cachedAudioMixerGroups = null;
 
                 // Try targeted lookup first if mixer is provided
                 if (mixer != null)
@@ -731,9 +741,10 @@ namespace garsaRio
             // The one-argument overload goes through the same logic as the two-argument overload.
             return PlayOneShot(__instance, ref clip);
         }
-        // Combined setter patch: if a replacement has been applied for this AudioSource, prevent
-        // game code from overwriting the replacement by storing the original in OriginalClip and
-        // skipping the original setter. Otherwise, store the desired original clip.
+        // Combined setter patch: if a replacement has been applied for this AudioSource and the
+        // game sets its clip again, prevent game code from overwriting the replacement by storing
+        // the original in OriginalClip and skipping the original setter. Otherwise, store the
+        // desired original clip.
         [HarmonyPatch("clip", MethodType.Setter)]
         [HarmonyPrefix]
         static bool ClipSetter(AudioSource __instance, AudioClip value)
@@ -744,15 +755,14 @@ namespace garsaRio
                 return true;
 
             var data = AudioSourceData.GetOrCreateData(__instance);
-            if (data.ReplacementAttempted)
+            if (data.ReplacementAttempted && ReferenceEquals(value, data.OriginalClip))
             {
-                // A replacement is active; store the intended original and skip native setter to
-                // prevent the game from replacing our replacement clip. The getter will return
-                // the original so the game behaves as expected while our replacement keeps playing.
+                // A replacement is active and the game sets its own clip again; store the intended
+                // original and skip native setter to prevent the game from replacing our
+                // replacement clip. The getter will return the original so the game behaves as
+                // expected while our replacement keeps playing.
                 data.OriginalClip = value;
                 Plugin.DebugLogAudio($"ClipSetter: stored OriginalClip while replacement active: '{(value != null ? value.name : "<null>")}' for AudioSource id={__instance.GetInstanceID()} go='{__instance.gameObject.name}'");
-                // The game's new clip is recorded but not applied, so the next lookup after Stop
-                // uses this value.
                 return false;
             }
 
@@ -762,6 +772,10 @@ namespace garsaRio
                 // Comparing by reference avoids redundant logging when the same clip is assigned
                 // again. The native setter runs either way.
                 data.OriginalClip = value;
+                // A new clip from the game ends any replacement of the last one, so the next Play
+                // resolves the new clip.
+                data.ReplacementAttempted = false;
+                data.RealClip = value;
                 Plugin.DebugLogAudio($"ClipSetter: stored OriginalClip='{(value != null ? value.name : "<null>")}' for AudioSource id={__instance.GetInstanceID()} go='{__instance.gameObject.name}'");
             }
             return true;
@@ -786,11 +800,11 @@ namespace garsaRio
             try
             {
                 // While a standard replacement is active, RealClip differs from OriginalClip and
-                // the real clip is returned unspoofed. The spoof only applies once the two are
-                // equal again.
-                if (!ReferenceEquals(data.RealClip, data.OriginalClip))
+                // the game is given its own clip. Once the two are equal again the source holds
+                // the game's clip and is left unspoofed.
+                if (ReferenceEquals(data.RealClip, data.OriginalClip))
                 {
-                    Plugin.DebugLogAudio($"SpoofAudioSourceClip: real != original, not spoofing for AudioSource id={__instance.GetInstanceID()} go='{__instance.gameObject.name}' real='{data.RealClip?.name ?? "<null>"}' orig='{data.OriginalClip?.name ?? "<null>"}'");
+                    Plugin.DebugLogAudio($"SpoofAudioSourceClip: real == original, not spoofing for AudioSource id={__instance.GetInstanceID()} go='{__instance.gameObject.name}' real='{data.RealClip?.name ?? "<null>"}' orig='{data.OriginalClip?.name ?? "<null>"}'");
                     return;
                 }
             }

@@ -337,9 +337,10 @@ namespace garsaRio
             {
                 // Fixed id; calling this twice applies every patch twice and doubles the hooks.
                 var harmony = new HarmonyLib.Harmony("telraLin.playerdamage");
-                // Only nested types carrying HarmonyPatch under this class are processed; the
-                // roulette patch elsewhere is not applied here.
-                harmony.PatchAll(typeof(PlayerDamageResponder));
+                // Only what this class itself declares with HarmonyPatch is processed, which is
+                // nothing: its nested patch classes are applied by Plugin's PatchAll(), so no hook
+                // is doubled, and the roulette patch elsewhere is not applied here.
+                harmony.CreateClassProcessor(typeof(PlayerDamageResponder)).Patch();
                 Plugin.Logger.LogInfo("PlayerDamageResponder: Patches applied via attributes.");
             }
             catch (System.Exception ex)

@@ -1,5 +1,6 @@
 // Stand-in for Unity's audio (UnityEngine, UnityEngine.Audio): clips, sources and mixers. The
-// stand-in AudioSource is the speaker: Play, PlayOneShot and Stop print one [Audio] line each. The
+// stand-in AudioSource is the speaker: Play, PlayOneShot and Stop print one [Audio] line each, and a
+// clip that is not looped stops playing once its length (at the source's pitch) has passed. The
 // members that the plug-in patches are never inlined, or their patches would not be seen.
 using System;
 using System.Collections.Generic;
@@ -40,6 +41,7 @@ namespace UnityEngine
         private AudioClip loadedClip;
         private float loadedPitch = 1f;
         private bool playing;
+        private float endsAt;
         private readonly Dictionary<AudioSourceCurveType, AnimationCurve> curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
 
         public AudioClip clip
@@ -56,7 +58,7 @@ namespace UnityEngine
 
         public bool isPlaying
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get => playing;
+            [MethodImpl(MethodImplOptions.NoInlining)] get => playing && (loop || Time.time < endsAt);
         }
 
         public float volume { get; set; } = 1f;
@@ -108,6 +110,7 @@ namespace UnityEngine
         private void Sound(string verb, AudioClip played, float volumeScale)
         {
             playing = true;
+            endsAt = Time.time + (played?.length ?? 0f) / Math.Abs(loadedPitch);
             Console.WriteLine($"[Audio] {name} {verb} '{played?.name}' volume={volume * volumeScale} pitch={loadedPitch} mute={mute} at {transform.position} maxDistance={maxDistance} mixer={outputAudioMixerGroup?.name ?? "none"}");
         }
     }

@@ -49,6 +49,27 @@ namespace garsaRio.Tests
         }
 
         [Fact]
+        public void APlayAfterTheSwapEndedOnItsOwnSwapsAgain()
+        {
+            Plugin.playbackCounters.TryRemove("headman chase loop", out _);
+            var source = LoadedPlugin.Source("headman chase loop");
+
+            source.Play();
+            Time.Pass(1.5f);
+            Assert.Equal("smesharikiloop02", LoadedPlugin.Played(LoadedPlugin.Heard(source.Play))[0]);
+        }
+
+        [Fact]
+        public void ANewClipFromTheGameMidCycleIsSwappedByItsOwnRule()
+        {
+            var source = LoadedPlugin.Source("headman chase begin");
+
+            source.Play();
+            source.clip = new AudioClip { name = "enemy hidden man player pickup" };
+            Assert.Equal("dejavu", LoadedPlugin.Played(LoadedPlugin.Heard(source.Play))[0]);
+        }
+
+        [Fact]
         public void APlayNoRuleSwapsAfterStopIsHeardAsTheGamesClip()
         {
             Plugin.playbackCounters.TryRemove("loading ui rev up", out _);
