@@ -336,7 +336,7 @@ namespace garsaRio
             try
             {
                 // Fixed id; calling this twice applies every patch twice and doubles the hooks.
-                var harmony = new HarmonyLib.Harmony("telraLin.playerdamage");
+                var harmony = new HarmonyLib.Harmony(MyPluginInfo.PLUGIN_GUID + ".playerdamage");
                 // Only what this class itself declares with HarmonyPatch is processed, which is
                 // nothing: its nested patch classes are applied by Plugin's PatchAll(), so no hook
                 // is doubled, and the roulette patch elsewhere is not applied here.

@@ -14,7 +14,7 @@ using System.Collections.Concurrent;
 
 namespace garsaRio
 {
-    [BepInPlugin("telraLin", "norbevan renrizo", "1.0.2")]
+    [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
     public class Plugin : BaseUnityPlugin
     {
         internal static new ManualLogSource Logger;
@@ -181,7 +181,7 @@ namespace garsaRio
 
             // Patching comes after the clips are cached, so patched code never sees an empty clip
             // table.
-            new Harmony("telraLin").PatchAll();
+            new Harmony(MyPluginInfo.PLUGIN_GUID).PatchAll();
             Logger.LogInfo("Harmony patches applied successfully!");
 
             // The damage responder is installed separately, so a failure there leaves the sound
@@ -195,7 +195,7 @@ namespace garsaRio
                 Logger.LogError($"Failed to install PlayerDamageResponder: {ex.Message}");
             }
 
-            Logger.LogInfo("Plugin telraLin is loaded!");
+            Logger.LogInfo($"Plugin {MyPluginInfo.PLUGIN_GUID} is loaded!");
         }
 
         private AssetBundle LoadAssetBundleFromFile(string fileName)
