@@ -79,7 +79,7 @@ namespace garsaRio
             // to native playback. A source whose last play has ended on its own is reset as Stop
             // resets it, so this play starts a new cycle.
             if (data.ReplacementAttempted && !__instance.isPlaying)
-                Stop(__instance);
+                StopPrefix(__instance);
             if (data.ReplacementAttempted)
                 return true;
 
@@ -372,7 +372,7 @@ namespace garsaRio
         /// </summary>
         [HarmonyPrefix]
         [HarmonyPatch("Stop", new Type[] { })]
-        static bool Stop(AudioSource __instance)
+        static bool StopPrefix(AudioSource __instance)
         {
             // The patches' own Stop, as in the Stop/Play fallback, reaches the native Stop and
             // leaves the replacement just recorded in place.
@@ -700,7 +700,7 @@ namespace garsaRio
 
         [HarmonyPrefix]
         [HarmonyPatch("PlayOneShot", new Type[] { typeof(AudioClip), typeof(float) })]
-        static bool PlayOneShot(AudioSource __instance, ref AudioClip clip)
+        static bool PlayOneShotPrefix(AudioSource __instance, ref AudioClip clip)
         {
             // If sound patches are disabled via config, skip replacement logic
             if (!Plugin.ConfigSound.Value)
@@ -739,7 +739,7 @@ namespace garsaRio
         static bool PlayOneShotSingleParam(AudioSource __instance, ref AudioClip clip)
         {
             // The one-argument overload goes through the same logic as the two-argument overload.
-            return PlayOneShot(__instance, ref clip);
+            return PlayOneShotPrefix(__instance, ref clip);
         }
         // Combined setter patch: if a replacement has been applied for this AudioSource and the
         // game sets its clip again, prevent game code from overwriting the replacement by storing
