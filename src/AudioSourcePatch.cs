@@ -205,9 +205,9 @@ namespace garsaRio
                     {
                         // Preserve current playback time across the clip swap using bypass context
                         float savedTime = 0f;
-                        // Both reads happen under bypass, so isPlaying and time come from the
-                        // native source. savedTime stays 0 if the read throws.
-                        try { using (new SpoofBypassContext()) { var _ = __instance.isPlaying; savedTime = __instance.time; } } catch { }
+                        // The read happens under bypass, so time comes from the native source.
+                        // savedTime stays 0 if the read throws.
+                        try { using (new SpoofBypassContext()) { savedTime = __instance.time; } } catch { }
 
                         // Store the replacement so the play pipeline sees the replacement clip and values.
                         data.RealClip = replacementClip;
@@ -223,7 +223,6 @@ namespace garsaRio
                                     using (new SpoofBypassContext())
                                     {
                                         preInstClipName = __instance.clip?.name ?? "<null>";
-                                        var _ = __instance.isPlaying;
                                     }
                                 }
                                 catch { }

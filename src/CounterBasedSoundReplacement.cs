@@ -242,7 +242,7 @@ namespace garsaRio
             // The multiplier is floored at 0.01, so it is never zero or negative.
             this.maxDistanceMultiplier = Math.Max(0.01f, maxDistanceMultiplier);
             // Volume is only floored at 0 here, with no upper bound.
-            this.volume = volume.HasValue ? Math.Max(0f, volume.Value) : (float?)null;
+            this.volume = volume.HasValue ? Math.Max(0f, volume.Value) : null;
             this.playtoend = playtoend;
             this.pitch = pitch;
             this.minDistance = minDistance;
@@ -321,7 +321,7 @@ namespace garsaRio
             this.is2D = is2D;
             this.mixerGroupName = mixerGroupName;
             // Volume is clamped to the range 0 to 1, so 1.5 becomes 1 and -0.2 becomes 0.
-            this.volume = volume.HasValue ? Math.Max(0f, Math.Min(1f, volume.Value)) : (float?)null;
+            this.volume = volume.HasValue ? Math.Max(0f, Math.Min(1f, volume.Value)) : null;
             this.maxDistanceMultiplier = Math.Max(0.01f, maxDistanceMultiplier);
             this.pitch = pitch;
             this.minDistance = minDistance;
@@ -475,7 +475,7 @@ namespace garsaRio
             this.muteOriginal = muteOriginal;
             this.is2D = is2D;
             this.mixerGroupName = mixerGroupName;
-            this.volume = volume.HasValue ? Math.Max(0f, Math.Min(1f, volume.Value)) : (float?)null;
+            this.volume = volume.HasValue ? Math.Max(0f, Math.Min(1f, volume.Value)) : null;
             this.maxDistanceMultiplier = Math.Max(0.01f, maxDistanceMultiplier);
             this.pitch = pitch;
             this.minDistance = minDistance;

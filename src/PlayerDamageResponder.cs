@@ -217,16 +217,14 @@ namespace garsaRio
                     // Check throttle
                     if (ShouldThrottle(uniqueId)) return;
 
-                    Vector3 finalPlayPos2 = playPos;
-
                     string srcName;
                     try { srcName = sl.gameObject.name; } catch (System.Exception) { srcName = "<unknown>"; }
                     string tmplPos = laserAudioSource != null ? laserAudioSource.transform.position.ToString() : "<no template>";
 
-                    Plugin.Logger.LogInfo($"PlayerDamageResponder: Laser player hurt detected (src={srcName}). beamerPos={playPos}, templatePos={tmplPos}, playingAt={finalPlayPos2}");
+                    Plugin.Logger.LogInfo($"PlayerDamageResponder: Laser player hurt detected (src={srcName}). beamerPos={playPos}, templatePos={tmplPos}, playingAt={playPos}");
 
                     // Play at the beamer position
-                    Plugin.PlaySoundAtPosition("system/naiden", finalPlayPos2, 1.0f, null, laserAudioSource, 2f);
+                    Plugin.PlaySoundAtPosition("system/naiden", playPos, 1.0f, null, laserAudioSource, 2f);
                 }
                 catch (System.Exception ex) { Plugin.Logger.LogError("PlayerDamageResponder.HurtColliderPlayerHurtPatch error: " + ex.Message); }
             }
