@@ -42,46 +42,46 @@ namespace garsaRio
         // Mapping of replacement names to their interface implementations.
         private static Dictionary<string, ISoundReplacement> soundReplacements = new Dictionary<string, ISoundReplacement>
         {
-            { "loading ui rev up", new ConditionalSoundReplacement("misc/vstroiku", count => count % 2 == 1, () => ConfigEnableLoadingUIRevUp, 1f, null, null, null) },
+            { "loading ui rev up", new ConditionalSoundReplacement("misc/vstroiku", count => count % 2 == 1, () => ConfigEnableLoadingUIRevUp, 1f) },
             { "headman chase begin", new SimpleSoundReplacement("smesharikibegin", () => ConfigEnableSmeshariki) },
-            { "headman chase loop", new SequentialSoundReplacement(new[] { "smesharikiloop01", "smesharikiloop02" }, () => ConfigEnableSmeshariki, 1f, null, false, null, null, null, null) },
-            { "trap musicbox music", new SequentialSoundReplacement(new[] { "musicbox/9mm", "musicbox/autist", "musicbox/daleko", "musicbox/daymne", "musicbox/podomnoy", "musicbox/sinyak", "musicbox/vodila", "musicbox/yapotyanu", "musicbox/zerkalo" }, () => ConfigEnableTrapMusicboxMusic, 1f, null, false, null, null, null, null) },
+            { "headman chase loop", new SequentialSoundReplacement(new[] { "smesharikiloop01", "smesharikiloop02" }, () => ConfigEnableSmeshariki) },
+            { "trap musicbox music", new SequentialSoundReplacement(new[] { "musicbox/9mm", "musicbox/autist", "musicbox/daleko", "musicbox/daymne", "musicbox/podomnoy", "musicbox/sinyak", "musicbox/vodila", "musicbox/yapotyanu", "musicbox/zerkalo" }, () => ConfigEnableTrapMusicboxMusic) },
 
-            { "enemy tumbler tumble loop global", new SimpleSoundReplacement("crazy-frog", () => ConfigEnableCrazyFrog, null, null, null, null, null) },
-            { "enemy tumbler hurt01", new SimpleSoundReplacement("bing", () => ConfigEnableCrazyFrog, null, null, null, null, null) },
-            { "enemy tumbler hurt02", new SimpleSoundReplacement("bing", () => ConfigEnableCrazyFrog, null, null, null, null, null) },
-            { "enemy tumbler hurt03", new SimpleSoundReplacement("bing", () => ConfigEnableCrazyFrog, null, null, null, null, null) },
+            { "enemy tumbler tumble loop global", new SimpleSoundReplacement("crazy-frog", () => ConfigEnableCrazyFrog) },
+            { "enemy tumbler hurt01", new SimpleSoundReplacement("bing", () => ConfigEnableCrazyFrog) },
+            { "enemy tumbler hurt02", new SimpleSoundReplacement("bing", () => ConfigEnableCrazyFrog) },
+            { "enemy tumbler hurt03", new SimpleSoundReplacement("bing", () => ConfigEnableCrazyFrog) },
 
-            { "enemy slow walker death", new AdditionalSoundReplacement("timenyaposlal", null, true, false, null, null, 1f, null, null, null, null) },
-            { "enemy beamer attack intro", new AdditionalSoundReplacement("system/sistemapoiska", () => ConfigEnableSystemPoiska, false, false, null, 0.4f, 0.5f, null, null, null, null) },
-            { "enemy beamer attack intro global", new AdditionalSoundReplacement("system/sistemapoiska1global", () => ConfigEnableSystemPoiska, false, false, null, null, 1f, null, null, null, null) },
-            { "enemy ceiling eye staring start", new AdditionalSoundReplacement("tvoya_popochka_vozbuzdaet", null, false, false, "Sound Effects", 0.4f, 0.01f, null, null, null, null) },
+            { "enemy slow walker death", new AdditionalSoundReplacement("timenyaposlal") },
+            { "enemy beamer attack intro", new AdditionalSoundReplacement("system/sistemapoiska", () => ConfigEnableSystemPoiska, false, false, null, 0.4f, 0.5f) },
+            { "enemy beamer attack intro global", new AdditionalSoundReplacement("system/sistemapoiska1global", () => ConfigEnableSystemPoiska, false) },
+            { "enemy ceiling eye staring start", new AdditionalSoundReplacement("tvoya_popochka_vozbuzdaet", null, false, false, "Sound Effects", 0.4f, 0.01f) },
 
-            { "enemy spinny music", new RouletteColorSoundReplacement("kazino/jackpot", "kazino/esli_hochesh", () => ConfigEnableKazik, true) },
-            { "enemy spinny music leaving", new RouletteColorSoundReplacement("kazino/jackpot_leaving", "kazino/esli_hochesh_leaving", () => ConfigEnableKazik, true) },
-            { "enemy spinny music muffled", new SimpleSoundReplacement("kazino/esli_hochesh_muffled", () => ConfigEnableKazik, null, null, null, null, null) },
+            { "enemy spinny music", new RouletteColorSoundReplacement("kazino/jackpot", "kazino/esli_hochesh", () => ConfigEnableKazik) },
+            { "enemy spinny music leaving", new RouletteColorSoundReplacement("kazino/jackpot_leaving", "kazino/esli_hochesh_leaving", () => ConfigEnableKazik) },
+            { "enemy spinny music muffled", new SimpleSoundReplacement("kazino/esli_hochesh_muffled", () => ConfigEnableKazik) },
 
-            { "gramophone music", new SimpleSoundReplacement("gramophone_napas", () => ConfigEnableNapas, null, null, null, null, null) },
-            { "player upgrade", new SimpleSoundReplacement("amamamminecraft", () => ConfigEnableUpgrade, null, null, null, null, null) },
+            { "gramophone music", new SimpleSoundReplacement("gramophone_napas", () => ConfigEnableNapas) },
+            { "player upgrade", new SimpleSoundReplacement("amamamminecraft", () => ConfigEnableUpgrade) },
 
-            { "enemy bowtie scream loop", new SimpleSoundReplacement("cheboksary", null, null, null, null, null, null) },
-            { "enemy bowtie scream loop global", new SimpleSoundReplacement("cheboksaryglobal", null, null, null, null, null, null) },
+            { "enemy bowtie scream loop", new SimpleSoundReplacement("cheboksary") },
+            { "enemy bowtie scream loop global", new SimpleSoundReplacement("cheboksaryglobal") },
 
-            { "extraction point surplus spawn", new AdditionalSequentialSoundReplacement(new[] { "extraction/herecomes", "extraction/platina01", "extraction/abba", "extraction/platina02", "extraction/gimmetheloot", "extraction/instasamka" }, null, true, false, null, null, 1f, null, null, null, null, false) },
+            { "extraction point surplus spawn", new AdditionalSequentialSoundReplacement(new[] { "extraction/herecomes", "extraction/platina01", "extraction/abba", "extraction/platina02", "extraction/gimmetheloot", "extraction/instasamka" }) },
 
-            { "enemy hidden man player pickup", new SimpleSoundReplacement("dejavu/dejavu", null, 1f, null, null, null, null) },
-            { "enemy hidden man player release", new AdditionalSoundReplacement("dejavu/dejavuijustbeenthisplacebefore", null, true, false, null, 0.2f, 1f, 1f, null, null, null) },
-            { "enemy hidden man footstep sprint01", new SimpleSoundReplacement("dejavu/dejavu1", null, 1f, null, null, null, null) },
-            { "enemy hidden man footstep sprint02", new SimpleSoundReplacement("dejavu/dejavu2", null, 1f, null, null, null, null) },
-            { "enemy hidden man footstep sprint03", new SimpleSoundReplacement("dejavu/dejavuaha", null, 1f, null, null, null, null) },
-            { "enemy hidden man player move loop", new SimpleSoundReplacement("dejavu/dejavusection", null, 1f, null, null, null, null) },
+            { "enemy hidden man player pickup", new SimpleSoundReplacement("dejavu/dejavu", null, 1f) },
+            { "enemy hidden man player release", new AdditionalSoundReplacement("dejavu/dejavuijustbeenthisplacebefore", null, true, false, null, 0.2f, 1f, 1f) },
+            { "enemy hidden man footstep sprint01", new SimpleSoundReplacement("dejavu/dejavu1", null, 1f) },
+            { "enemy hidden man footstep sprint02", new SimpleSoundReplacement("dejavu/dejavu2", null, 1f) },
+            { "enemy hidden man footstep sprint03", new SimpleSoundReplacement("dejavu/dejavuaha", null, 1f) },
+            { "enemy hidden man player move loop", new SimpleSoundReplacement("dejavu/dejavusection", null, 1f) },
 
-            { "enemy upscream scream01", new SimpleSoundReplacement("goida/scream01", null, null, null, null, null, null) },
-            { "enemy upscream scream02", new SimpleSoundReplacement("goida/scream02", null, null, null, null, null, null) },
-            { "enemy upscream scream03", new SimpleSoundReplacement("goida/scream03", null, null, null, null, null, null) },
-            { "enemy upscream scream global01", new SimpleSoundReplacement("goida/global01", null, null, null, null, null, null) },
-            { "enemy upscream scream global02", new SimpleSoundReplacement("goida/global02", null, null, null, null, null, null) },
-            { "enemy upscream scream global03", new SimpleSoundReplacement("goida/global03", null, null, null, null, null, null) },
+            { "enemy upscream scream01", new SimpleSoundReplacement("goida/scream01") },
+            { "enemy upscream scream02", new SimpleSoundReplacement("goida/scream02") },
+            { "enemy upscream scream03", new SimpleSoundReplacement("goida/scream03") },
+            { "enemy upscream scream global01", new SimpleSoundReplacement("goida/global01") },
+            { "enemy upscream scream global02", new SimpleSoundReplacement("goida/global02") },
+            { "enemy upscream scream global03", new SimpleSoundReplacement("goida/global03") },
 
             { "enemy hunter shoot", new DynamicSoundReplacement(() => {
                 // The kraber and sentinel names map to clip keys; any other value yields null,
@@ -91,7 +91,7 @@ namespace garsaRio
                     "sentinel" => "apex/sentinel shot",
                     _ => null
                 };
-            }, () => !string.Equals(HunterShotType.Value, "standard", StringComparison.OrdinalIgnoreCase), null, null, null, null, null) },
+            }, () => !string.Equals(HunterShotType.Value, "standard", StringComparison.OrdinalIgnoreCase)) },
             { "enemy hunter shoot global", new DynamicSoundReplacement(() => {
                 // Same mapping as the local shot, but pointing at the "global" variants of each
                 // clip.
@@ -100,31 +100,31 @@ namespace garsaRio
                     "sentinel" => "apex/sentinel shot global",
                     _ => null
                 };
-            }, () => !string.Equals(HunterShotType.Value, "standard", StringComparison.OrdinalIgnoreCase), null, null, null, null, null) },
+            }, () => !string.Equals(HunterShotType.Value, "standard", StringComparison.OrdinalIgnoreCase)) },
 
-            { "ambience breaker global14", new SimpleSoundReplacement("arat", null, null, null, null, null, null) },
-            { "ambience breaker arctic01", new SimpleSoundReplacement("arat", null, null, null, null, null, null) },
-            { "ambience breaker wizard06", new SimpleSoundReplacement("arat", null, null, null, null, null, null) },
-            { "ambience breaker manor08", new SimpleSoundReplacement("binauralknocking", null, null, null, null, null, null) },
+            { "ambience breaker global14", new SimpleSoundReplacement("arat") },
+            { "ambience breaker arctic01", new SimpleSoundReplacement("arat") },
+            { "ambience breaker wizard06", new SimpleSoundReplacement("arat") },
+            { "ambience breaker manor08", new SimpleSoundReplacement("binauralknocking") },
 
             { "sledgehammer hit01", new WeightedRandomSoundReplacement(new[] {
                 new WeightedSound("armatura1", 40),
                 new WeightedSound("armatura2", 30),
-                new WeightedSound("armatura3", 30)}, null, null, null, null, null)
+                new WeightedSound("armatura3", 30)})
             },
             { "sledgehammer hit02", new WeightedRandomSoundReplacement(new[] {
                 new WeightedSound("armatura1", 40),
                 new WeightedSound("armatura2", 30),
-                new WeightedSound("armatura3", 30)}, null, null, null, null, null)
+                new WeightedSound("armatura3", 30)})
             },
             { "sledgehammer hit03", new WeightedRandomSoundReplacement(new[] {
                 new WeightedSound("armatura1", 40),
                 new WeightedSound("armatura2", 30),
-                new WeightedSound("armatura3", 30)}, null, null, null, null, null)
+                new WeightedSound("armatura3", 30)})
             },
 
-            { "trap doll loop", new SimpleSoundReplacement("raspilimenya", null, null, null, null, null, null) },
-            { "player revive", new SimpleSoundReplacement("yarodilsa", null, null, null, null, null, null) },
+            { "trap doll loop", new SimpleSoundReplacement("raspilimenya") },
+            { "player revive", new SimpleSoundReplacement("yarodilsa") },
         };
 
         /// <summary>
