@@ -223,7 +223,7 @@ namespace garsaRio
         private readonly float? minDistance;
         private readonly float? maxDistance;
         private readonly AudioRolloffMode? rolloffMode;
-        private readonly bool playtoend;
+        private readonly bool playToEnd;
         private readonly float? pitch;
         
         public SequentialSoundReplacement(
@@ -231,7 +231,7 @@ namespace garsaRio
             System.Func<ConfigEntry<bool>> configGetter = null,
             float maxDistanceMultiplier = 1.0f,
             float? volume = null,
-            bool playtoend = false,
+            bool playToEnd = false,
             float? pitch = null,
             float? minDistance = null,
             float? maxDistance = null,
@@ -243,7 +243,7 @@ namespace garsaRio
             this.maxDistanceMultiplier = Math.Max(0.01f, maxDistanceMultiplier);
             // Volume is only floored at 0 here, with no upper bound.
             this.volume = volume.HasValue ? Math.Max(0f, volume.Value) : null;
-            this.playtoend = playtoend;
+            this.playToEnd = playToEnd;
             this.pitch = pitch;
             this.minDistance = minDistance;
             this.maxDistance = maxDistance;
@@ -261,7 +261,7 @@ namespace garsaRio
             return sounds[index];
         }
 
-        public bool PlayToEnd => playtoend;
+        public bool PlayToEnd => playToEnd;
 
         public float? Pitch => pitch;
 
@@ -453,7 +453,7 @@ namespace garsaRio
         private readonly float? minDistance;
         private readonly float? maxDistance;
         private readonly AudioRolloffMode? rolloffMode;
-        private readonly bool playtoend;
+        private readonly bool playToEnd;
 
         public AdditionalSequentialSoundReplacement(
             string[] sounds,
@@ -467,7 +467,7 @@ namespace garsaRio
             float? minDistance = null,
             float? maxDistance = null,
             AudioRolloffMode? rolloffMode = null,
-            bool playtoend = false)
+            bool playToEnd = false)
             : base(configGetter)
         {
             // Null is rejected at construction. An empty array still makes the modulo below throw.
@@ -481,7 +481,7 @@ namespace garsaRio
             this.minDistance = minDistance;
             this.maxDistance = maxDistance;
             this.rolloffMode = rolloffMode;
-            this.playtoend = playtoend;
+            this.playToEnd = playToEnd;
         }
 
 
@@ -520,6 +520,6 @@ namespace garsaRio
 
         public float? Pitch => pitch;
 
-        public bool PlayToEnd => playtoend;
+        public bool PlayToEnd => playToEnd;
     }
 }

@@ -434,8 +434,8 @@ namespace garsaRio
             {
                 // This source has no position and no spatial settings, so it plays as plain 2D
                 // audio.
-                GameObject tempAudioSource = new GameObject("Audio_" + clipName);
-                var audioSource = tempAudioSource.AddComponent<AudioSource>();
+                GameObject tempAudioObject = new GameObject("Audio_" + clipName);
+                var audioSource = tempAudioObject.AddComponent<AudioSource>();
 
                 audioSource.clip = clip;
                 audioSource.volume = volume;
@@ -443,7 +443,7 @@ namespace garsaRio
 
                 // The temporary object is destroyed once the clip length has passed; pitch is
                 // never changed, so the clip plays for exactly that long.
-                UnityEngine.Object.Destroy(tempAudioSource, clip.length);
+                UnityEngine.Object.Destroy(tempAudioObject, clip.length);
             }
         }
 
@@ -462,10 +462,10 @@ namespace garsaRio
                 return;
             }
 
-            GameObject tempAudioSource = new GameObject("Audio_" + clipName);
-            tempAudioSource.transform.position = position;
+            GameObject tempAudioObject = new GameObject("Audio_" + clipName);
+            tempAudioObject.transform.position = position;
 
-            AudioSource audioSource = tempAudioSource.AddComponent<AudioSource>();
+            AudioSource audioSource = tempAudioObject.AddComponent<AudioSource>();
 
             // Volume is clamped so it is never negative.
             audioSource.volume = Math.Max(0f, volume);
@@ -518,7 +518,7 @@ namespace garsaRio
             audioSource.Play();
 
             // The extra half second lets the clip finish before its object is destroyed.
-            UnityEngine.Object.Destroy(tempAudioSource, clip.length + 0.5f);
+            UnityEngine.Object.Destroy(tempAudioObject, clip.length + 0.5f);
         }
 
         private static void LogAvailableAudioMixers()
