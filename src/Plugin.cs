@@ -521,10 +521,6 @@ namespace garsaRio
             UnityEngine.Object.Destroy(tempAudioObject, clip.length + 0.5f);
         }
 
-        private static void LogAvailableAudioMixers()
-        {
-        }
-
         /// <summary>
         /// Holds the target angle for one spinny enemy, stored in rouletteAngles.
         /// </summary>
