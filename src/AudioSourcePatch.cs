@@ -114,7 +114,7 @@ namespace garsaRio
                 // cancels the native Play call entirely.
                 if (replacementClip == null)
                 {
-                    // If replacement returned null (e.g. muted mate silence), skip original
+                    // If replacement returned null, skip original
                     return false; // skip original playback
                 }
                 // Additional mode leaves the original source alone and plays the new clip on a
@@ -479,7 +479,6 @@ namespace garsaRio
             }
 
             // Copy distance and directional sound settings with replacement support
-            // Under current implementation, the DB only supports float Pitch values for replacements.
             // Resolve pitch in this order: public property -> reflected private field -> original
             float? replacementPitch = null;
             try
@@ -536,10 +535,10 @@ namespace garsaRio
             }
             else
             {
-                // Use spatial blend from DB
+                // Copy spatial blend from original
                 newSource.spatialBlend = original.spatialBlend;
 
-                // Use DB values for min and max distance if specified, otherwise copy from original
+                // Use the rule's min and max distance if specified, otherwise copy from original
                 if (replacementType.MinDistance.HasValue)
                 {
                     newSource.minDistance = replacementType.MinDistance.Value;
@@ -561,7 +560,7 @@ namespace garsaRio
                     newSource.maxDistance = original.maxDistance * Math.Max(0.01f, maxDistanceMultiplier);
                 }
 
-                // Use rolloff mode from DB if specified, otherwise copy from original
+                // Use the rule's rolloff mode if specified, otherwise copy from original
                 if (replacementType.RolloffMode.HasValue)
                 {
                     newSource.rolloffMode = replacementType.RolloffMode.Value;

@@ -236,7 +236,7 @@ namespace garsaRio
             [HarmonyTargetMethods]
             private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
             {
-                // 1. Find PlayerHealth type (case-insensitive name match)
+                // Find PlayerHealth type (case-insensitive name match)
                 var type = System.AppDomain.CurrentDomain.GetAssemblies()
                     .SelectMany(a => { try { return a.GetTypes(); } catch { return System.Array.Empty<System.Type>(); } })
                     .FirstOrDefault(t => string.Equals(t.Name, "PlayerHealth", System.StringComparison.OrdinalIgnoreCase));
@@ -249,7 +249,7 @@ namespace garsaRio
                     return System.Array.Empty<System.Reflection.MethodBase>();
                 }
 
-                // 2. Target any method named "Hurt"
+                // Target any method named "Hurt"
                 var hurtMethods = HarmonyLib.AccessTools.GetDeclaredMethods(type)
                     .Where(m => m.Name.Equals("Hurt", System.StringComparison.OrdinalIgnoreCase))
                     .ToArray();
